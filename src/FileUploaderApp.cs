@@ -1263,10 +1263,9 @@ public class FileUploaderApp
                 // LocalMachine scope means any account on this machine can decrypt the file, but
                 // it cannot be decrypted on another machine.
                 var decryptedData = ProtectedData.Unprotect(encryptedData, null, DataProtectionScope.LocalMachine);
-                var credentials = Encoding.UTF8.GetString(decryptedData).Split(':');
+                var credentials = Encoding.UTF8.GetString(decryptedData).Split(':', 2);
                 
-                // Split on every ':' means a password that contains ':' gives more than two parts
-                // and is rejected.
+                // Split at the first ':' only, so a password may contain ':'.
                 if (credentials.Length == 2)
                 {
                     return (credentials[0], credentials[1]);

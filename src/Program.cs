@@ -89,9 +89,8 @@ namespace FileUploader
                         null, 
                         System.Security.Cryptography.DataProtectionScope.LocalMachine);
                     
-                    // Written to the current directory, not the executable directory, so the
-                    // directory the command runs from decides where the file lands.
-                    var credentialsPath = Path.Combine(Directory.GetCurrentDirectory(), "credentials.dat");
+                    // Written to the executable directory, where GetCredentials reads it.
+                    var credentialsPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? Directory.GetCurrentDirectory(), "credentials.dat");
                     await File.WriteAllBytesAsync(credentialsPath, encryptedBytes);
                     
                     Console.WriteLine($"Credentials encrypted and saved to: {credentialsPath}");
