@@ -10,10 +10,10 @@ namespace FileUploader
     public static class ServiceCollectionExtensions
     {
         /// <summary>
-        /// Only the S3 uploader is registered; basePath and defaultUploader do not change which
-        /// implementation is resolved.
+        /// Registers the S3 uploader, or LocalStorageUploader under basePath when defaultUploader
+        /// is "LocalStorage".
         /// </summary>
-        public static void AddFileUploader(this IServiceCollection services, string basePath, Action<object> fileUploadConfiguration = null, string defaultUploader = "")
+        public static void AddFileUploader(this IServiceCollection services, string basePath, Action<DigitalOceanCdnSettings> fileUploadConfiguration = null, string defaultUploader = "")
         {
             // Skipped when null so no empty configure callback is registered.
             if (fileUploadConfiguration != null)
@@ -23,7 +23,10 @@ namespace FileUploader
             {
                 BasePath = basePath
             });
-            services.AddTransient<IFileUploader, DigitalOceanFileuploader>();
+            if (defaultUploader == "LocalStorage")
+                services.AddTransient<IFileUploader, LocalStorageUploader>();
+            else
+                services.AddTransient<IFileUploader, DigitalOceanFileuploader>();
         }
     }
 }

@@ -38,7 +38,24 @@ namespace FileUploader.LocalStorage
 
         public Task<Response> RemoveFileAsync(string objectName, string bucketName = null)
         {
-            throw new NotImplementedException();
+            Response response = new Response();
+            try
+            {
+                // bucketName is the Data.Path that UploadAsync returned, year and month included.
+                string filePath = Path.Combine(_localStorageConfiguration.BasePath, bucketName, objectName);
+                if (!File.Exists(filePath))
+                {
+                    throw new FileNotFoundException($"File not found: {filePath}");
+                }
+                File.Delete(filePath);
+                response.Status = true;
+                response.Message = "Successfully removed " + objectName;
+            }
+            catch(Exception ex)
+            {
+                response.Message = ex.Message;
+            }
+            return Task.FromResult(response);
         }
 
         public async Task<Response> UploadAsync(IFormFile file,  string bucketName)
