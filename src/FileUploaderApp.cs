@@ -21,6 +21,7 @@ public class FileUploaderApp
     private readonly HashSet<string> _activeWatchPaths = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentQueue<(string FilePath, WatchFolder Folder)> _fileQueue = new();
     private readonly ConcurrentDictionary<string, (WatchFolder Folder, DateTime SkippedAt)> _skippedFiles = new();
+    private readonly ConcurrentDictionary<string, byte> _filesInProgress = new();
     private SemaphoreSlim? _uploadSemaphore;
     private volatile bool _isReloadingConfiguration = false;
     private Timer? _configReloadTimer;
@@ -279,8 +280,8 @@ public class FileUploaderApp
             // Create new watchers based on updated configuration
             var createStartTime = DateTime.Now;
             Console.WriteLine($"[{createStartTime:yyyy-MM-dd HH:mm:ss.fff}] Creating new watchers...");
-            // Existing files are queued again here, so files still waiting in the queue from
-            // before the reload can appear twice.
+            // Existing files are queued again here, except those still queued or being processed
+            // from before the reload.
             await CreateFolderWatchersAsync();
             
             var endTime = DateTime.Now;
@@ -575,6 +576,11 @@ public class FileUploaderApp
 
         foreach (var filePath in existingFiles)
         {
+            if (_fileQueue.Any(item => item.FilePath == filePath) || _filesInProgress.ContainsKey(filePath))
+            {
+                continue;
+            }
+
             if (await WaitForFileLockAsync(filePath))
             {
                 Console.WriteLine($"Queuing existing file: {filePath}");
@@ -829,6 +835,7 @@ public class FileUploaderApp
                 {
                     if (_fileQueue.TryDequeue(out var fileItem))
                     {
+                        _filesInProgress.TryAdd(fileItem.FilePath, 0);
                         // The semaphore is taken before the worker starts and released in its
                         // finally block, so at most MaxConcurrentUploads files are processed at
                         // once. The loop blocks here while all slots are busy.
@@ -849,6 +856,7 @@ public class FileUploaderApp
                             }
                             finally
                             {
+                                _filesInProgress.TryRemove(fileItem.FilePath, out _);
                                 _uploadSemaphore!.Release();
                             }
                         }, cancellationToken);

@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 namespace FileUploader.Tests;
 
 public class ServiceTests : IClassFixture<PortalFixture>
@@ -90,6 +92,35 @@ public class ServiceTests : IClassFixture<PortalFixture>
         File.WriteAllText(Path.Combine(added, "svc-added.txt"), "added");
 
         program.WaitUntil(() => _portal.ProcessLabelled("svc-added") != null && !File.Exists(Path.Combine(added, "svc-added.txt")));
+    }
+
+    [Fact]
+    public void Service_SettingsEditedWhileFilesWait_UploadsEachFileOnce()
+    {
+        using var program = new InstalledProgram();
+        var dropped = Directory.CreateDirectory(Path.Combine(program.WorkDir, "dropped")).FullName;
+        var existing = Directory.CreateDirectory(Path.Combine(program.WorkDir, "existing")).FullName;
+        File.WriteAllText(Path.Combine(existing, "svc-busy1.txt"), "busy");
+        File.WriteAllText(Path.Combine(existing, "svc-busy2.txt"), "busy");
+        var settings = new
+        {
+            BasePath = _portal.BasePath,
+            UploadDelayMs = 5000,
+            WatchFolders = new[] { new { Path = dropped, TargetId = PortalFixture.InvoiceImport }, new { Path = existing, TargetId = PortalFixture.InvoiceImport } }
+        };
+        program.WriteSettings(settings);
+        program.StartService(_credentials);
+
+        // Both upload slots are taken, so the dropped file waits while the settings are reloaded.
+        var waiting = Path.Combine(dropped, "svc-waiting.txt");
+        File.WriteAllText(waiting, "waiting");
+        program.WaitUntil(() => program.Output.Contains($"File detected: {waiting}"));
+        program.WriteSettings(settings);
+        program.WaitUntil(() => program.Output.Contains("Watch folders reloaded successfully"));
+
+        program.WaitUntil(() => program.Output.Contains($"Successfully processed: {waiting}"));
+        Assert.Single(Regex.Matches(program.Output, Regex.Escape($"Starting processing: {waiting}")));
+        Assert.Single(Directory.GetFiles(_portal.Processes), f => File.ReadAllText(f).Contains("\"Label\":\"svc-waiting\""));
     }
 
     private static string ReadShared(string path)
