@@ -43,7 +43,8 @@ namespace FileUploader.DigitalOcean
             try
             {
                 // A new client is created on every call; none is reused across requests.
-                var client = new TransferUtility(GetS3Client());
+                using var s3Client = GetS3Client();
+                using var client = new TransferUtility(s3Client);
 
                 var fileInfo = GetFileInfo(file);
                 var transferUtilityUploadRequest = new TransferUtilityUploadRequest
@@ -69,7 +70,7 @@ namespace FileUploader.DigitalOcean
             catch(AmazonS3Exception amazonS3Exception) 
             {
                 response.Status = false;
-                response.Message = $"Error encountered ***. Message:'{0}' when writing an object :{amazonS3Exception.Message}";
+                response.Message = $"Error encountered ***. Message:'{amazonS3Exception.Message}' when writing an object";
             }
             catch(Exception ex)
             {
@@ -85,7 +86,8 @@ namespace FileUploader.DigitalOcean
             Response response = new Response();
             try
             {
-                var client = new TransferUtility(GetS3Client());
+                using var s3Client = GetS3Client();
+                using var client = new TransferUtility(s3Client);
 
                 // Same upload as UploadAsync, but the image is first resized and cropped to
                 // 450×450.
@@ -109,7 +111,7 @@ namespace FileUploader.DigitalOcean
             catch(AmazonS3Exception amazonS3Exception) 
             {
                 response.Status = false;
-                response.Message = $"Error encountered ***. Message:'{0}' when writing an object :{amazonS3Exception.Message}";
+                response.Message = $"Error encountered ***. Message:'{amazonS3Exception.Message}' when writing an object";
             }
             catch(Exception ex)
             {
@@ -129,7 +131,8 @@ namespace FileUploader.DigitalOcean
             Response response = new Response();
             try
             {
-                var client = new TransferUtility(GetS3Client());
+                using var s3Client = GetS3Client();
+                using var client = new TransferUtility(s3Client);
                 var deleteObjectRequest = new DeleteObjectRequest
                 {
                     BucketName = GetBuketName(bucketName),
@@ -143,7 +146,7 @@ namespace FileUploader.DigitalOcean
             catch(AmazonS3Exception amazonS3Exception) 
             {
                 response.Status = false;
-                response.Message = $"Error encountered ***. Message:'{0}' when writing an object :{amazonS3Exception.Message}";
+                response.Message = $"Error encountered ***. Message:'{amazonS3Exception.Message}' when writing an object";
             }
             catch(Exception ex)
             {
@@ -225,7 +228,7 @@ namespace FileUploader.DigitalOcean
         {
             try{
                 MemoryStream oms = new MemoryStream();
-                using (Image image = Image.Load(stream.ToArray(), out IImageFormat format))
+                using (Image image = Image.Load(stream.ToArray()))
                 {
                     image.Mutate(i =>
                     {
@@ -233,9 +236,7 @@ namespace FileUploader.DigitalOcean
                         // follows keeps the whole frame.
                         i.Resize(450, 450).Crop(new SixLabors.ImageSharp.Rectangle(0, 0, 450, 450));
                     });
-                    // Saved in the source format, not WebP, despite the ".webp" name given by the
-                    // caller.
-                    image.Save(oms, format);
+                    image.SaveAsWebp(oms, new WebpEncoder() { Quality = 75});
                 }
                 return oms;
             }

@@ -108,7 +108,9 @@ public class StorageTests : IClassFixture<MotoFixture>
         var response = await Uploader("", _moto.Endpoint).UploadTestimonialAsync(Png(300, 120), "testimonials");
 
         Assert.True(response.Status, response.Message);
-        var info = Image.Identify(await StoredBytes(response.Data.Path));
+        var stored = await StoredBytes(response.Data.Path);
+        Assert.Equal("WEBP", System.Text.Encoding.ASCII.GetString(stored, 8, 4));
+        var info = Image.Identify(stored);
         Assert.Equal((450, 450), (info.Width, info.Height));
     }
 
