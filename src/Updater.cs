@@ -22,6 +22,15 @@ namespace FileUploader
             }
         }
 
+        // Taken from the environment, so no account is kept in the code.
+        private static NetworkCredential ftpCredentials
+        {
+            get
+            {
+                return new NetworkCredential(Environment.GetEnvironmentVariable("FILEUPLOADER_FTP_USERNAME"), Environment.GetEnvironmentVariable("FILEUPLOADER_FTP_PASSWORD"));
+            }
+        }
+
         public delegate void UploadProgress(int persent);
 
         public Updater(string rootPath, string projectName = "Dump")
@@ -47,7 +56,8 @@ namespace FileUploader
             string url = "ftp://203.0.113.10/";
             FtpWebRequest request = (FtpWebRequest)WebRequest.Create(url);
             request.Method = WebRequestMethods.Ftp.ListDirectory;
-            request.Credentials = new NetworkCredential("FTPUser", "<FTP_PASSWORD>");
+            request.Credentials = ftpCredentials;
+            request.EnableSsl = true;
             request.UseBinary = true;
 
             FtpWebResponse ftpResponse = (FtpWebResponse)request.GetResponse();
@@ -65,12 +75,13 @@ namespace FileUploader
         {
             this.ftpRequest = (FtpWebRequest)WebRequest.Create(this.ftpUrl + "UpdateLog.xml");
             this.ftpRequest.Method = WebRequestMethods.Ftp.UploadFile;
-            this.ftpRequest.Credentials = new NetworkCredential("FTPUser", "<FTP_PASSWORD>");
+            this.ftpRequest.Credentials = ftpCredentials;
+            this.ftpRequest.EnableSsl = true;
             this.ftpRequest.Proxy = null;
             this.ftpRequest.UsePassive = false;
             this.ftpRequest.UseBinary = true;
             this.ftpRequest.KeepAlive = false;
-            Stream stream = this.ftpRequest.GetRequestStream();
+            using Stream stream = this.ftpRequest.GetRequestStream();
             byte[] carray = Encoding.Default.GetBytes(xml);
 
             stream.Write(carray, 0, carray.Length);
@@ -92,15 +103,16 @@ namespace FileUploader
 
             this.ftpRequest = (FtpWebRequest)WebRequest.Create(this.ftpUrl + uploadFilePath);
             this.ftpRequest.Method = WebRequestMethods.Ftp.UploadFile;
-            this.ftpRequest.Credentials = new NetworkCredential("FTPUser", "<FTP_PASSWORD>");
+            this.ftpRequest.Credentials = ftpCredentials;
+            this.ftpRequest.EnableSsl = true;
             this.ftpRequest.Proxy = null;
             this.ftpRequest.UsePassive = false;
             this.ftpRequest.UseBinary = true;
             this.ftpRequest.KeepAlive = false;
-            Stream stream = this.ftpRequest.GetRequestStream();
+            using Stream stream = this.ftpRequest.GetRequestStream();
             byte[] buffer = new byte[2048];
 
-            FileStream fileStream = new FileStream(this.rootPath + "\\" + uploadFilePath, FileMode.Open);
+            using FileStream fileStream = new FileStream(this.rootPath + "\\" + uploadFilePath, FileMode.Open, FileAccess.Read);
             long totalBytes = 0;
 
             while (true)
@@ -143,7 +155,8 @@ namespace FileUploader
             string url = "ftp://203.0.113.10/" + projectName;
             FtpWebRequest request = (FtpWebRequest)WebRequest.Create(url);
             request.Method = WebRequestMethods.Ftp.MakeDirectory;
-            request.Credentials = new NetworkCredential("FTPUser", "<FTP_PASSWORD>");
+            request.Credentials = ftpCredentials;
+            request.EnableSsl = true;
             request.Proxy = null;
             request.UsePassive = false;
             request.UseBinary = true;
@@ -167,7 +180,8 @@ namespace FileUploader
         {
             this.ftpRequest = (FtpWebRequest)WebRequest.Create(this.ftpUrl + parentPath + directory.Name);
             this.ftpRequest.Method = WebRequestMethods.Ftp.MakeDirectory;
-            this.ftpRequest.Credentials = new NetworkCredential("FTPUser", "<FTP_PASSWORD>");
+            this.ftpRequest.Credentials = ftpCredentials;
+            this.ftpRequest.EnableSsl = true;
             this.ftpRequest.Proxy = null;
             this.ftpRequest.UsePassive = false;
             this.ftpRequest.UseBinary = true;
