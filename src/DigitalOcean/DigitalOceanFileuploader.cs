@@ -159,14 +159,12 @@ namespace FileUploader.DigitalOcean
 
         private AmazonS3Client GetS3Client()
         {
-            string awsAccessKeyId = _settings.AwsAccessKeyId;
-            string awsSecretAccessKey = _settings.AwsSecretAccessKey;
             AmazonS3Config config = new AmazonS3Config()
             {
                 ServiceURL = _settings.ServiceEndPointUrl
             };
 
-            return new AmazonS3Client(awsAccessKeyId, awsSecretAccessKey, config);
+            return new AmazonS3Client(_settings.AwsAccessKeyId, _settings.AwsSecretAccessKey, config);
         }
 
         private string GetBuketName(string folderName)

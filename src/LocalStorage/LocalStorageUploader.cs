@@ -75,7 +75,6 @@ namespace FileUploader.LocalStorage
                 }
 
                 string fileName = Path.GetFileNameWithoutExtension(file.FileName);
-                string orig_FileName = Path.GetFileName(file.FileName);
                 // Only ASCII letters and digits survive, so "my photo (1)" becomes "myphoto1"; a
                 // name with none of them leaves just the GUID and underscore.
                 fileName =Regex.Replace(fileName.Trim(), @"[^a-zA-Z0-9]", "");
