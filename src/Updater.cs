@@ -31,7 +31,7 @@ namespace FileUploader
             }
         }
 
-        public delegate void UploadProgress(int persent);
+        public delegate void UploadProgress(int percent);
 
         public Updater(string rootPath, string projectName = "Dump")
         {
@@ -61,14 +61,14 @@ namespace FileUploader
             request.UseBinary = true;
 
             FtpWebResponse ftpResponse = (FtpWebResponse)request.GetResponse();
-            string temp = new StreamReader(ftpResponse.GetResponseStream(), Encoding.Default).ReadToEnd();
+            string listing = new StreamReader(ftpResponse.GetResponseStream(), Encoding.Default).ReadToEnd();
 
             if (ftpResponse != null)
             {
                 ftpResponse.Close();
             }
 
-            return temp.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+            return listing.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         public void SaveUpdateLog(string xml)
@@ -82,9 +82,9 @@ namespace FileUploader
             this.ftpRequest.UseBinary = true;
             this.ftpRequest.KeepAlive = false;
             using Stream stream = this.ftpRequest.GetRequestStream();
-            byte[] carray = Encoding.Default.GetBytes(xml);
+            byte[] bytes = Encoding.Default.GetBytes(xml);
 
-            stream.Write(carray, 0, carray.Length);
+            stream.Write(bytes, 0, bytes.Length);
             stream.Close();
 
             FtpWebResponse ftpResponse = (FtpWebResponse)this.ftpRequest.GetResponse();
@@ -96,7 +96,7 @@ namespace FileUploader
         }
         public void UploadFile(string uploadFilePath, long length, UploadProgress progressEvent = null)
         {
-            if (uploadFilePath.Contains("UpdateLog.xml") == true)
+            if (uploadFilePath.Contains("UpdateLog.xml"))
             {
                 return;
             }
@@ -133,7 +133,7 @@ namespace FileUploader
 
                 if (progressEvent != null)
                 {
-                    progressEvent.Invoke(Math.Abs((int)(((double)totalBytes / (double)length) * 100)));
+                    progressEvent.Invoke(Math.Abs((int)(((double)totalBytes / length) * 100)));
                 }
                 Application.DoEvents();
                 stream.Write(buffer, 0, read);
