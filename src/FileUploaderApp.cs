@@ -15,7 +15,7 @@ public class FileUploaderApp
 {
     private readonly IConfiguration _configuration;
     private readonly HttpClient _httpClient;
-    private readonly Microsoft.Extensions.Logging.ILogger<FileUploaderApp>? _logger;
+    private readonly ILogger<FileUploaderApp>? _logger;
     private FileSystemWatcher? _configWatcher;
     private readonly List<FileSystemWatcher> _watchers = new();
     private readonly HashSet<string> _activeWatchPaths = new(StringComparer.OrdinalIgnoreCase);
@@ -26,7 +26,7 @@ public class FileUploaderApp
     private volatile bool _isReloadingConfiguration = false;
     private Timer? _configReloadTimer;
 
-    public FileUploaderApp(Microsoft.Extensions.Logging.ILogger<FileUploaderApp>? logger = null)
+    public FileUploaderApp(ILogger<FileUploaderApp>? logger = null)
     {
         _logger = logger;
         

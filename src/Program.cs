@@ -160,7 +160,7 @@ namespace FileUploader
 
             // Configure Serilog
             var logPath = Path.Combine(
-                Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) ?? Directory.GetCurrentDirectory(),
+                Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? Directory.GetCurrentDirectory(),
                 "logs",
                 "fileuploader-.log"
             );
@@ -194,7 +194,7 @@ namespace FileUploader
 
         private static void ShowHelp()
         {
-            var version = System.Reflection.Assembly.GetExecutingAssembly().GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "1.0.0";
+            var version = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "1.0.0";
             
             Console.WriteLine($"FileUploader v{version} - Automated File Processing Service");
             Console.WriteLine("===============================================================================");
@@ -276,7 +276,7 @@ namespace FileUploader
         /// </summary>
         private static void UpdateBasePath(string newBasePath)
         {
-            var executableDirectory = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) ?? Directory.GetCurrentDirectory();
+            var executableDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? Directory.GetCurrentDirectory();
             var configPath = Path.Combine(executableDirectory, "appsettings.json");
 
             if (!File.Exists(configPath))

@@ -232,7 +232,7 @@ namespace FileUploader.DigitalOcean
                     {
                         // Resize to exactly 450×450 stretches non-square images, so the crop that
                         // follows keeps the whole frame.
-                        i.Resize(450, 450).Crop(new SixLabors.ImageSharp.Rectangle(0, 0, 450, 450));
+                        i.Resize(450, 450).Crop(new Rectangle(0, 0, 450, 450));
                     });
                     image.SaveAsWebp(oms, new WebpEncoder() { Quality = 75});
                 }
